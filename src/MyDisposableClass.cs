@@ -1,0 +1,7 @@
+/// <summary>
+/// Plain class with no members; it does not implement IDisposable.
+/// </summary>
+public class MyDisposableClass
+{
+
+}
