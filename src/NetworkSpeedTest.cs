@@ -30,6 +30,7 @@ public class NetworkSpeedTest : MonoBehaviour
     };
 
     public string uploadTestUrl = "https://httpbin.org/post";
+    public string pingUrl = "https://www.google.com";
     public int pingTestCount = 4;
 
     [Header("Speed Display")]
@@ -94,7 +95,6 @@ public class NetworkSpeedTest : MonoBehaviour
         // -1 marks "no result" and stays that way if every attempt fails.
         currentPing = -1f; // Reset ping value
 
-        string pingUrl = "https://www.google.com";
         float totalTime = 0f;
         int successfulTests = 0;
 
