@@ -380,7 +380,7 @@ public class NetworkSpeedTest : MonoBehaviour
         float angle = Mathf.Lerp(minSpeedometerAngle, maxSpeedometerAngle, normalizedSpeed);
         speedometerNeedle.rectTransform.localRotation = Quaternion.Euler(0f, 0f, angle);
 
-        // Update fill amount from the needle angle
-        fillImage.fillAmount = angle / 360f;
+        // The fill follows the needle: the same normalized speed
+        fillImage.fillAmount = normalizedSpeed;
     }
 }

@@ -77,6 +77,15 @@ public class NetworkSpeedTestTests : IDisposable
     }
 
     [Fact]
+    public void FillStandsWhereTheNeedleDoes()
+    {
+        NetworkSpeedTest screen = Run(Scene.SpeedTestScreen(server));
+        float needle = screen.speedometerNeedle.rectTransform.localRotation.eulerAngles.z;
+        Assert.True(screen.fillImage.fillAmount > 0);
+        Assert.Equal((needle - screen.minSpeedometerAngle) / (screen.maxSpeedometerAngle - screen.minSpeedometerAngle), screen.fillImage.fillAmount, 4);
+    }
+
+    [Fact]
     public void DownloadUrlAnswering404IsPassedOver()
     {
         NetworkSpeedTest screen = Scene.SpeedTestScreen(server);
