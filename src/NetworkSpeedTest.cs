@@ -211,7 +211,7 @@ public class NetworkSpeedTest : MonoBehaviour
                     if (request.downloadedBytes > 0)
                     {
                         float elapsedTime = Time.time - lastUpdateTime;
-                        float downloadedBytesSinceLastUpdate = (float)request.downloadedBytes - lastDownloaded;
+                        float downloadedBytesSinceLastUpdate = request.downloadedBytes - lastDownloaded;
                         float instantSpeed = downloadedBytesSinceLastUpdate / elapsedTime;
 
                         // Convert to selected unit
@@ -223,7 +223,7 @@ public class NetworkSpeedTest : MonoBehaviour
                     lastUpdateTime = Time.time;
                     // The baseline moves forward even while no bytes have arrived, so the first
                     // real reading is not spread across the idle time.
-                    lastDownloaded = (float)request.downloadedBytes;
+                    lastDownloaded = request.downloadedBytes;
                 }
                 yield return null;
             }
@@ -234,7 +234,7 @@ public class NetworkSpeedTest : MonoBehaviour
                 // Runs under 100 ms report failure and give no speed.
                 if (totalTime > 0.1f) // Avoid division by zero
                 {
-                    float bytesPerSecond = (float)request.downloadedBytes / totalTime;
+                    float bytesPerSecond = request.downloadedBytes / totalTime;
                     float speed = ConvertSpeed(bytesPerSecond, speedUnit);
 
                     onSpeedCalculated?.Invoke(speed);
@@ -286,7 +286,7 @@ public class NetworkSpeedTest : MonoBehaviour
                     if (request.uploadedBytes > 0)
                     {
                         float elapsedTime = Time.time - lastUpdateTime;
-                        float uploadedBytesSinceLastUpdate = (float)request.uploadedBytes - lastUploaded;
+                        float uploadedBytesSinceLastUpdate = request.uploadedBytes - lastUploaded;
                         float instantSpeed = uploadedBytesSinceLastUpdate / elapsedTime;
 
                         // Convert to selected unit
@@ -296,7 +296,7 @@ public class NetworkSpeedTest : MonoBehaviour
                         // Unlike the download loop, the baseline only moves once bytes have been
                         // sent.
                         lastUpdateTime = Time.time;
-                        lastUploaded = (float)request.uploadedBytes;
+                        lastUploaded = request.uploadedBytes;
                     }
                 }
                 yield return null;
